@@ -27,7 +27,19 @@ namespace WinRepairSuite.ViewModels
         public string SelectedDrive { get => _selectedDrive; set => SetProperty(ref _selectedDrive, value); }
 
         private bool _isBusy;
-        public bool IsBusy { get => _isBusy; set => SetProperty(ref _isBusy, value); }
+        public bool IsBusy
+        {
+            get => _isBusy;
+            set
+            {
+                // CanRun and CanCancelOperation read IsBusy, so every command re-queries here.
+                if (!SetProperty(ref _isBusy, value)) return;
+                RunChkdskNowCommand.NotifyCanExecuteChanged();
+                RunBadSectorScanCommand.NotifyCanExecuteChanged();
+                ScheduleOnRebootCommand.NotifyCanExecuteChanged();
+                CancelOperationCommand.NotifyCanExecuteChanged();
+            }
+        }
 
         private string _outputText;
         public string OutputText { get => _outputText; set => SetProperty(ref _outputText, value); }

@@ -127,7 +127,7 @@ namespace WinRepairSuite.ViewModels
             // Only an Ok outcome logs the fixed success text; every other state, including
             // Unknown, logs its headline as a failure.
             ActivityLog.Record(PaneTitle, outcome.State == CheckState.Ok ? successLog : outcome.Headline,
-                outcome.State == CheckState.Ok ? ActivityOutcome.Success : ActivityOutcome.Failure);
+                outcome.State == CheckState.Ok ? ActivityOutcome.Success : ActivityOutcome.Failed);
         }
 
         private void Notify()

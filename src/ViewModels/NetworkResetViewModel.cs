@@ -93,7 +93,7 @@ public partial class NetworkResetViewModel : ObservableObject
                 outcome.State == CheckState.Ok
                     ? "Network connection reset — restart required"
                     : $"Network reset incomplete ({outcome.FailureCount} stage(s) failed)",
-                outcome.State == CheckState.Ok ? ActivityOutcome.Succeeded : ActivityOutcome.Failed);
+                outcome.State == CheckState.Ok ? ActivityOutcome.Success : ActivityOutcome.Failed);
         }
 
         // Raised again now that IsBusy is false, so Run comes back and Cancel greys out.
