@@ -10,18 +10,6 @@ namespace WinRepairSuite.Tests;
 
 public class RepairToolTests
 {
-    static void Logged(string pane, string detail, ActivityOutcome outcome)
-    {
-        var e = ActivityLogService.Instance.GetRecent(1)[0];
-        Assert.Equal((pane, detail, outcome), (e.Operation, e.Detail, e.Outcome));
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
-        Assert.True(done());
-    }
-
     static bool Settled(MemoryDiagViewModel vm) => !vm.ScheduleStatus.StartsWith("Checking");
 
     [Fact]
@@ -55,7 +43,7 @@ public class RepairToolTests
         Assert.Equal(new[] { "dism.exe /Online /Cleanup-Image /ScanHealth" }, t.Calls);
         Assert.Contains("No component store corruption detected.", vm.OutputText);
         Assert.EndsWith("[RESULT] Completed successfully (exit 0).", vm.OutputText);
-        Logged("Sluggish Windows", "Windows component store scanned", ActivityOutcome.Success);
+        Expect.Logged("Sluggish Windows", "Windows component store scanned", ActivityOutcome.Success);
     });
 
     [Fact]
@@ -72,7 +60,7 @@ public class RepairToolTests
             "sc config SysMain start= auto", "sc stop SysMain", "sc start SysMain" }, t.Calls);
         Assert.Contains("[SC] ControlService FAILED 1062", vm.OutputText);
         Assert.EndsWith("[RESULT] Services repair succeeded: 2 of 2 services running again" + Environment.NewLine, vm.OutputText);
-        Logged("Services Repair", "2 of 2 services running again", ActivityOutcome.Success);
+        Expect.Logged("Services Repair", "2 of 2 services running again", ActivityOutcome.Success);
     }
 
     [Fact]
@@ -83,20 +71,20 @@ public class RepairToolTests
         t.Tool("bcdedit", "Windows Boot Manager\r\nidentifier              {bootmgr}\r\n")
          .Tool("bcdedit", queued, call: 1).Tool("bcdedit", queued, call: 5);
         var vm = new MemoryDiagViewModel(new MemoryDiagService());
-        await Until(() => Settled(vm));
+        await Expect.Until(() => Settled(vm));
         Assert.True(vm.IsScheduled);
         Assert.Equal("A memory test is queued for your next restart.", vm.ScheduleStatus);
         Assert.True(vm.CancelScheduleCommand.CanExecute(null));
 
         await vm.CancelScheduleCommand.ExecuteAsync(null);
         Assert.Equal((CheckState.Ok, "Scheduled memory test canceled"), (vm.ResultState, vm.ResultHeadline));
-        Logged("Memory Test", "Scheduled memory test canceled", ActivityOutcome.Success);
+        Expect.Logged("Memory Test", "Scheduled memory test canceled", ActivityOutcome.Success);
         Assert.False(vm.IsScheduled);
         Assert.Equal("No memory test is queued.", vm.ScheduleStatus);
 
         await vm.ScheduleCommand.ExecuteAsync(null);
         Assert.Equal((CheckState.Ok, "Memory test queued"), (vm.ResultState, vm.ResultHeadline));
-        Logged("Memory Test", "Memory test queued for next restart", ActivityOutcome.Success);
+        Expect.Logged("Memory Test", "Memory test queued for next restart", ActivityOutcome.Success);
         Assert.True(vm.IsScheduled);
         Assert.Equal(new[] { "bcdedit /enum {bootmgr}", "bcdedit /deletevalue {bootmgr} bootsequence",
             "bcdedit /enum {bootmgr}", "bcdedit /bootsequence {memdiag}", "bcdedit /enum {bootmgr}" }, t.Calls);
@@ -116,7 +104,7 @@ public class RepairToolTests
         Assert.Equal(100, vm.Steps.ProgressPercent);
         Assert.Equal(CheckState.Ok, vm.ResultState);
         Assert.True(vm.RestartRequired);
-        Logged("Slow Internet", "Network connection reset — restart required", ActivityOutcome.Success);
+        Expect.Logged("Slow Internet", "Network connection reset — restart required", ActivityOutcome.Success);
     });
 
     [Fact]
@@ -130,7 +118,7 @@ public class RepairToolTests
 
         Assert.Equal(new[] { "netsh advfirewall reset" }, t.Calls);
         Assert.Equal("Ok." + Environment.NewLine, vm.Output);
-        Logged("Firewall Reset", "Firewall restored to default rules", ActivityOutcome.Success);
+        Expect.Logged("Firewall Reset", "Firewall restored to default rules", ActivityOutcome.Success);
     }
 
     [Fact]
@@ -154,7 +142,7 @@ public class RepairToolTests
         var d = vm.Drivers[0];
         Assert.Equal(("oem1.inf", "oem1.inf.src", "Display", "Acme", "1.2", now.Date, true),
             (d.PublishedName, d.OriginalName, d.ClassName, d.ProviderName, d.DriverVersion, d.DriverDate, d.IsSigned));
-        Logged("Drivers", "3 third-party drivers inventoried", ActivityOutcome.Success);
+        Expect.Logged("Drivers", "3 third-party drivers inventoried", ActivityOutcome.Success);
 
         await vm.LoadDriversCommand.ExecuteAsync(null);
         Assert.Equal(new[] { DriverStatus.OK, DriverStatus.Outdated, DriverStatus.Unsigned }, vm.Drivers.Select(x => x.Status));
@@ -186,7 +174,7 @@ public class RepairToolTests
         Assert.StartsWith("Failed to start sfc", r.Message);
 
         var mem = new MemoryDiagViewModel(new MemoryDiagService());
-        await Until(() => Settled(mem));
+        await Expect.Until(() => Settled(mem));
         Assert.Null(mem.IsScheduled);
         Assert.Contains("could not be read", mem.ScheduleStatus);
         Assert.True(mem.ScheduleCommand.CanExecute(null));
@@ -200,7 +188,7 @@ public class RepairToolTests
         Assert.StartsWith("Failed to start ipconfig", net.Steps.Steps[0].Detail);
         Assert.Equal(CheckState.Problem, net.ResultState);
         Assert.False(net.RestartRequired);
-        Logged("Slow Internet", "Network reset incomplete (4 stage(s) failed)", ActivityOutcome.Failed);
+        Expect.Logged("Slow Internet", "Network reset incomplete (4 stage(s) failed)", ActivityOutcome.Failed);
     });
 
     [Fact]
@@ -214,22 +202,22 @@ public class RepairToolTests
         Assert.Equal(("Failed", "Access is denied."), (net.Steps.Steps[2].Finding, net.Steps.Steps[2].Detail));
         Assert.Equal(CheckState.Problem, net.ResultState);
         Assert.True(net.RestartRequired);
-        Logged("Slow Internet", "Network reset incomplete (1 stage(s) failed)", ActivityOutcome.Failed);
+        Expect.Logged("Slow Internet", "Network reset incomplete (1 stage(s) failed)", ActivityOutcome.Failed);
 
         t.Tool("sc", "[SC] StartService FAILED 1058.\r\n", 2, call: 3);
         var svc = new ServicesRepairViewModel(new ServicesRepairService()) { RepairWindowsAudio = false };
         await svc.RunRepairCommand.ExecuteAsync(null);
         Assert.Equal(9, t.Calls.Count(c => c.StartsWith("sc ")));
         Assert.Contains("[RESULT] Services repair failed (exit 2): 2 of 3 services running again", svc.OutputText);
-        Logged("Services Repair", "Services repair failed: 2 of 3 services running again", ActivityOutcome.Failed);
+        Expect.Logged("Services Repair", "Services repair failed: 2 of 3 services running again", ActivityOutcome.Failed);
 
         t.Tool("bcdedit", "Access is denied.\r\n", 1, call: 2);
         var mem = new MemoryDiagViewModel(new MemoryDiagService());
-        await Until(() => Settled(mem));
+        await Expect.Until(() => Settled(mem));
         await mem.ScheduleCommand.ExecuteAsync(null);
         Assert.Equal((CheckState.Problem, "The memory test could not be scheduled", "Access is denied."),
             (mem.ResultState, mem.ResultHeadline, mem.ResultDetail));
-        Logged("Memory Test", "The memory test could not be scheduled", ActivityOutcome.Failed);
+        Expect.Logged("Memory Test", "The memory test could not be scheduled", ActivityOutcome.Failed);
     });
 
     [Fact]
@@ -239,13 +227,13 @@ public class RepairToolTests
         t.Sleep("sfc", 30).Sleep("sc", 30).Sleep("ipconfig", 30);
         using var cts = new CancellationTokenSource();
         var scan = new SfcService().RunScannowAsync(cts.Token);
-        await Until(() => t.Calls.Contains("sfc /scannow"));
+        await Expect.Until(() => t.Calls.Contains("sfc /scannow"));
         cts.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scan);
 
         var svc = new ServicesRepairViewModel(new ServicesRepairService());
         var repair = svc.RunRepairCommand.ExecuteAsync(null);
-        await Until(() => t.Calls.Contains("sc config Spooler start= auto"));
+        await Expect.Until(() => t.Calls.Contains("sc config Spooler start= auto"));
         svc.CancelOperationCommand.Execute(null);
         await repair;
         Assert.Contains("[RESULT] Services repair failed (exit -1): Services repair canceled after 0 of 4 services were running again.", svc.OutputText);
@@ -253,7 +241,7 @@ public class RepairToolTests
 
         var net = new NetworkResetViewModel(new NetworkResetService());
         var fix = net.RunFixCommand.ExecuteAsync(null);
-        await Until(() => t.Calls.Contains("ipconfig /flushdns"));
+        await Expect.Until(() => t.Calls.Contains("ipconfig /flushdns"));
         net.CancelOperationCommand.Execute(null);
         await fix;
         Assert.All(net.Steps.Steps, s => Assert.Equal((true, "Canceled"), (s.HasRun, s.Finding)));

@@ -7,18 +7,6 @@ namespace WinRepairSuite.Tests;
 
 public class StartupAndCleanupTests
 {
-    private static void Logged(string pane, string detail, ActivityOutcome outcome)
-    {
-        var e = ActivityLogService.Instance.GetRecent(1)[0];
-        Assert.Equal((pane, detail, outcome), (e.Operation, e.Detail, e.Outcome));
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
-        Assert.True(done());
-    }
-
     [Fact]
     public void BootScanFindsLostDrive()
     {
@@ -76,7 +64,7 @@ public class StartupAndCleanupTests
         Assert.Equal("1 problem(s) could stop this PC starting", vm.Summary);
         Assert.False(vm.SummaryIsClean);
         Assert.Contains("Windows RE status", vm.OutputText);
-        Logged("Startup Repair", "1 startup problem(s) found", ActivityOutcome.Warning);
+        Expect.Logged("Startup Repair", "1 startup problem(s) found", ActivityOutcome.Warning);
     }
 
     [Fact]
@@ -100,7 +88,7 @@ public class StartupAndCleanupTests
         Assert.Equal(new[] { CheckState.Unknown, CheckState.Unknown, CheckState.Unknown, CheckState.Problem },
             vm.Checks.Select(c => c.State));
         Assert.False(vm.IsBusy);
-        Logged("Startup Repair", "1 startup problem(s) found", ActivityOutcome.Warning);
+        Expect.Logged("Startup Repair", "1 startup problem(s) found", ActivityOutcome.Warning);
     }
 
     [Fact]
@@ -109,13 +97,13 @@ public class StartupAndCleanupTests
         using var tools = new StubTools().Sleep("reagentc", 30);
         var vm = new StartupRepairViewModel(new StartupRepairService());
         var scan = vm.ScanCommand.ExecuteAsync(null);
-        await Until(() => tools.Calls.Length > 0);
+        await Expect.Until(() => tools.Calls.Length > 0);
         vm.CancelOperationCommand.Execute(null);
         await scan;
         Assert.Equal(("The scan was canceled.", false), (vm.Summary, vm.SummaryIsClean));
         Assert.Empty(vm.Checks);
         Assert.Equal(new[] { "reagentc /info" }, tools.Calls);
-        Logged("Startup Repair", "Startup scan canceled", ActivityOutcome.Canceled);
+        Expect.Logged("Startup Repair", "Startup scan canceled", ActivityOutcome.Canceled);
     }
 
     [Fact]
@@ -131,7 +119,7 @@ public class StartupAndCleanupTests
         var row = Assert.Single(vm.Steps.Steps);
         Assert.Equal((TempCleanService.StepUserTemp, CheckState.Ok, false), (row.Name, row.State, row.IsPending));
         Assert.Equal(CheckState.Ok, vm.ResultState);
-        Logged("Temp Cleanup", "Temporary files removed", ActivityOutcome.Success);
+        Expect.Logged("Temp Cleanup", "Temporary files removed", ActivityOutcome.Success);
     }
 
     [Fact]
@@ -142,7 +130,7 @@ public class StartupAndCleanupTests
         UiThread.Run(async () =>
         {
             var run = vm.RunTempCleanupCommand.ExecuteAsync(null);
-            await Until(() => tools.Calls.Length > 0);
+            await Expect.Until(() => tools.Calls.Length > 0);
             vm.CancelOperationCommand.Execute(null);
             await run;
         });
@@ -150,7 +138,7 @@ public class StartupAndCleanupTests
         Assert.Equal(new[] { CheckState.Ok, CheckState.Unknown }, vm.Steps.Steps.Select(s => s.State));
         Assert.Equal("Not run", vm.Steps.Steps[1].Finding);
         Assert.Equal(CheckState.Unknown, vm.ResultState);
-        Logged("Temp Cleanup", "Cleanup was canceled", ActivityOutcome.Canceled);
+        Expect.Logged("Temp Cleanup", "Cleanup was canceled", ActivityOutcome.Canceled);
     }
 
     [Fact]
@@ -166,7 +154,7 @@ public class StartupAndCleanupTests
         UiThread.Run(async () =>
         {
             await vm.RebuildCacheCommand.ExecuteAsync(null);
-            await Until(() => tools.Calls.Length == 2);
+            await Expect.Until(() => tools.Calls.Length == 2);
         });
         Assert.Equal(new[] { "taskkill /f /im explorer.exe", "explorer.exe" }, tools.Calls.Select(c => c.Trim()));
         Assert.DoesNotContain(caches, File.Exists);
@@ -176,7 +164,7 @@ public class StartupAndCleanupTests
         Assert.All(vm.Steps.Steps, s => Assert.Equal((CheckState.Ok, false), (s.State, s.IsPending)));
         Assert.Equal("2 cleared", vm.Steps.Steps[2].Finding);
         Assert.Equal(CheckState.Ok, vm.ResultState);
-        Logged("Cache Rebuild", "Icon and thumbnail caches rebuilt", ActivityOutcome.Success);
+        Expect.Logged("Cache Rebuild", "Icon and thumbnail caches rebuilt", ActivityOutcome.Success);
     }
 
     [Fact]
@@ -194,14 +182,14 @@ public class StartupAndCleanupTests
         UiThread.Run(async () =>
         {
             var run = vm.RebuildCacheCommand.ExecuteAsync(null);
-            await Until(() => !vm.Steps.Steps[0].IsPending);
+            await Expect.Until(() => !vm.Steps.Steps[0].IsPending);
             vm.CancelOperationCommand.Execute(null);
             await run;
-            await Until(() => tools.Calls.Length == 2);
+            await Expect.Until(() => tools.Calls.Length == 2);
         });
         Assert.Equal(new[] { "taskkill /f /im explorer.exe", "explorer.exe" }, tools.Calls.Select(c => c.Trim()));
         Assert.Equal(new[] { "Closed", "Not run", "Not run", "Running" }, vm.Steps.Steps.Select(s => s.Finding));
         Assert.Equal(CheckState.Unknown, vm.ResultState);
-        Logged("Cache Rebuild", "Cache rebuild was canceled", ActivityOutcome.Canceled);
+        Expect.Logged("Cache Rebuild", "Cache rebuild was canceled", ActivityOutcome.Canceled);
     }
 }

@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using WinRepairSuite.Models;
+using WinRepairSuite.Services;
 using Xunit;
 
 // The stand-in tools read STUB_DIR and PATH from the process environment, so tests run one at a time.
@@ -128,5 +130,23 @@ internal sealed class UiThread : SynchronizationContext
         {
             SetSynchronizationContext(previous);
         }
+    }
+}
+
+/// <summary>Checks the tests of several jobs share.</summary>
+internal static class Expect
+{
+    /// <summary>The newest activity log entry is this one.</summary>
+    public static void Logged(string pane, string detail, ActivityOutcome outcome)
+    {
+        var e = ActivityLogService.Instance.GetRecent(1)[0];
+        Assert.Equal((pane, detail, outcome), (e.Operation, e.Detail, e.Outcome));
+    }
+
+    /// <summary>Waits up to five seconds for something that happens off the test's thread.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
+        Assert.True(done());
     }
 }
