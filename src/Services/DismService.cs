@@ -117,6 +117,7 @@ public class DismService : IDismService
             // The process can exit before its last buffered lines arrive. Waiting for both
             // end-of-stream markers makes sure fullOutput is complete.
             await Task.WhenAll(outputTcs.Task, errorTcs.Task);
+            cancellationToken.ThrowIfCancellationRequested();
             var exitCode = process.ExitCode;
             var success = exitCode == 0;
             return new OperationResult(success, exitCode, fullOutput.ToString());

@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.IO;
 using System.Runtime.Versioning;
-using Microsoft.Win32;
 using WinRepairSuite.Models;
 
 namespace WinRepairSuite.Services;
@@ -63,21 +61,21 @@ public sealed class HealthService : IHealthService
         };
     }, cancellationToken);
 
-    /// <summary>When Windows Update last checked successfully, from the time it records in the registry.</summary>
+    /// <summary>
+    /// When Windows Update last searched successfully, from the Windows Update Agent
+    /// (Microsoft.Update.AutoUpdate, Results.LastSearchSuccessDate, in UTC).
+    /// </summary>
     public DateTime? GetWindowsUpdateLastCheckedUtc()
     {
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(
-                @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\Results\Detect");
-            // Stored as a UTC "yyyy-MM-dd HH:mm:ss" string.
-            return DateTime.TryParseExact(key?.GetValue("LastSuccessTime") as string, "yyyy-MM-dd HH:mm:ss",
-                CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
-                out var utc) ? utc : null;
+            dynamic autoUpdate = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.AutoUpdate", true)!)!;
+            DateTime last = autoUpdate.Results.LastSearchSuccessDate;
+            return DateTime.SpecifyKind(last, DateTimeKind.Utc);
         }
         catch
         {
-            return null; // no registry, or no access
+            return null; // no Windows Update Agent, or no access
         }
     }
 

@@ -21,32 +21,35 @@ public sealed class RecommendationService
         _securityCenter = securityCenter ?? new SecurityCenterService();
     }
 
-    /// <summary>The cards for the current state; the sample-based ones only when a sample is given.</summary>
+    /// <summary>
+    /// The cards for the current state; the memory, CPU and network ones only when a sample is
+    /// given. Without one, the system drive is read here, so the disk card still shows.
+    /// </summary>
     public IReadOnlyList<Recommendation> Build(ResourceSnapshot? sample = null)
     {
+        if (sample is null)
+            ResourceMonitor.SampleDisk(sample = new ResourceSnapshot());
+
         var cards = new List<Recommendation>();
         void Add(RecommendationSeverity severity, string title, string detail, string label = "", string target = "")
             => cards.Add(new Recommendation { Severity = severity, Title = title, Detail = detail, ActionLabel = label, ActionTarget = target });
 
-        if (sample is not null)
-        {
-            if (sample.DiskPercent >= 90)
-                Add(sample.DiskPercent >= 97 ? RecommendationSeverity.Critical : RecommendationSeverity.High,
-                    $"{sample.DiskLabel} is nearly full",
-                    $"{sample.DiskPercent:F0}% of the system drive is in use. Windows slows down and updates fail when it runs out of space.",
-                    "Free up space", "Temp Cleanup");
-            // No tool here lowers the load, so these cards carry no action.
-            if (sample.MemoryPercent >= 90)
-                Add(RecommendationSeverity.Warning, "Memory is under heavy load",
-                    $"{sample.MemoryPercent:F0}% of memory is in use. Closing programs you are not using frees it.");
-            if (sample.CpuPercent >= 90)
-                Add(RecommendationSeverity.Warning, "The processor is under heavy load",
-                    $"The processor was {sample.CpuPercent:F0}% busy. Task Manager shows which program is using it.");
-            if (sample.NetworkUnavailable)
-                Add(RecommendationSeverity.Warning, "No network connection",
-                    "No network adapter is connected. Resetting the network can bring the connection back.",
-                    "Fix the network", "Slow Internet");
-        }
+        if (sample.DiskPercent >= 90)
+            Add(sample.DiskPercent >= 97 ? RecommendationSeverity.Critical : RecommendationSeverity.High,
+                $"{sample.DiskLabel} is nearly full",
+                $"{sample.DiskPercent:F0}% of the system drive is in use. Windows slows down and updates fail when it runs out of space.",
+                "Free up space", "Temp Cleanup");
+        // No tool here lowers the load, so these cards carry no action.
+        if (sample.MemoryPercent >= 90)
+            Add(RecommendationSeverity.Warning, "Memory is under heavy load",
+                $"{sample.MemoryPercent:F0}% of memory is in use. Closing programs you are not using frees it.");
+        if (sample.CpuPercent >= 90)
+            Add(RecommendationSeverity.Warning, "The processor is under heavy load",
+                $"The processor was {sample.CpuPercent:F0}% busy. Task Manager shows which program is using it.");
+        if (sample.NetworkUnavailable)
+            Add(RecommendationSeverity.Warning, "No network connection",
+                "No network adapter is connected. Resetting the network can bring the connection back.",
+                "Fix the network", "Slow Internet");
 
         if (_health.GetWindowsUpdateLastCheckedUtc() is { } checkedUtc && DateTime.UtcNow - checkedUtc > TimeSpan.FromDays(7))
             Add(RecommendationSeverity.Warning, "Windows Update has not checked recently",

@@ -73,6 +73,13 @@ public sealed class ResourceMonitor : IResourceMonitor
             s.MemoryPercent = 100.0 * s.MemoryUsedBytes / s.MemoryTotalBytes;
         }
 
+        SampleDisk(s);
+        return s;
+    }
+
+    /// <summary>The system drive's reading; DiskPercent stays negative when it cannot be read.</summary>
+    internal static void SampleDisk(ResourceSnapshot s)
+    {
         try
         {
             var drive = SystemDrive();
@@ -85,7 +92,6 @@ public sealed class ResourceMonitor : IResourceMonitor
         {
             // DiskPercent stays negative: the drive could not be read.
         }
-        return s;
     }
 
     private void SampleCpu(ResourceSnapshot s)

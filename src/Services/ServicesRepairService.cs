@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using WinRepairSuite.Models;
 
 namespace WinRepairSuite.Services;
@@ -9,6 +10,10 @@ public class ServicesRepairService : IServicesRepairService
 {
     // sc's exit code when the service is already running.
     private const int AlreadyRunning = 1056;
+
+    // How often, and how many times at most, sc query is asked whether a stopping service has stopped.
+    private static readonly TimeSpan StopPollInterval = TimeSpan.FromMilliseconds(500);
+    private const int StopPollLimit = 60;
 
     public event EventHandler<CommandOutputEventArgs>? OnOutput;
 
@@ -35,6 +40,7 @@ public class ServicesRepairService : IServicesRepairService
                 await ScAsync($"config {name} start= auto", cancellationToken);
                 // A stop that fails because the service was not running is fine.
                 await ScAsync($"stop {name}", cancellationToken);
+                await WaitUntilStoppedAsync(name, cancellationToken);
                 var start = await ScAsync($"start {name}", cancellationToken);
                 if (start.ExitCode is 0 or AlreadyRunning) running++;
                 else exitCode = start.ExitCode;
@@ -47,6 +53,22 @@ public class ServicesRepairService : IServicesRepairService
         }
         return new OperationResult(running == chosen.Count, exitCode,
             $"{running} of {chosen.Count} services running again");
+    }
+
+    /// <summary>
+    /// sc stop returns while the service is still stopping, and a start sent then is lost, so this
+    /// waits until sc query reports STATE 1 (STOPPED). The state is matched by number, as its name
+    /// is translated. A query that reports no state ends the wait.
+    /// </summary>
+    private async Task WaitUntilStoppedAsync(string name, CancellationToken cancellationToken)
+    {
+        for (int i = 0; i < StopPollLimit; i++)
+        {
+            var query = await ScAsync($"query {name}", cancellationToken);
+            var state = Regex.Match(query.Output, @"STATE\s*:\s*(\d+)");
+            if (!state.Success || state.Groups[1].Value == "1") return;
+            await Task.Delay(StopPollInterval, cancellationToken);
+        }
     }
 
     private async Task<ToolRun> ScAsync(string arguments, CancellationToken cancellationToken)

@@ -21,6 +21,7 @@ public class SfcService : ISfcService
             OnOutput?.Invoke(this, new CommandOutputEventArgs(line, isError));
             progress?.Report(isError ? $"[ERR] {line}" : line);
         }, cancellationToken, Encoding.Unicode);
+        if (!run.Started) OnOutput?.Invoke(this, new CommandOutputEventArgs(run.Output, true));
         return new OperationResult(run.ExitCode == 0, run.ExitCode, run.Output);
     }
 }

@@ -193,7 +193,7 @@ public partial class NavigationViewModel : ObservableObject
         // This is the index within the rendered (possibly filtered) list, not within _allItems.
         SelectedIndex = NavigationItems.IndexOf(item);
 
-        foreach (var nav in NavigationItems)
+        foreach (var nav in _allItems)
         {
             nav.IsSelected = nav == item;
         }

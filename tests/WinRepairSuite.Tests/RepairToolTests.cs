@@ -44,20 +44,32 @@ public class RepairToolTests
         Assert.Contains("No component store corruption detected.", vm.OutputText);
         Assert.EndsWith("[RESULT] Completed successfully (exit 0).", vm.OutputText);
         Expect.Logged("Sluggish Windows", "Windows component store scanned", ActivityOutcome.Success);
+
+        // Canceled: DISM is killed, and the run reads and logs as canceled, not as a failure.
+        t.Sleep("dism.exe", 30);
+        var scan = vm.RunCheckHealthCommand.ExecuteAsync(null);
+        await Expect.Until(() => t.Calls.Length == 2);
+        vm.CancelOperationCommand.Execute(null);
+        await scan;
+        Assert.EndsWith("[INFO] Canceled before completion.", vm.OutputText);
+        Expect.Logged("Sluggish Windows", "Component store scan canceled", ActivityOutcome.Canceled);
     });
 
     [Fact]
     public async Task Services_RepairsOnlyTicked()
     {
         using var t = new StubTools();
-        // A stop that fails (the service was not running) does not count against it.
-        t.Tool("sc", "[SC] ok\n").Tool("sc", "[SC] ControlService FAILED 1062\n", 1, call: 2);
+        // Start waits until sc query reports STOPPED. A stop that fails (the service was not
+        // running) does not count against it, and the service reads STOPPED at once.
+        const string stopped = "        STATE              : 1  STOPPED\n";
+        t.Tool("sc", "[SC] ok\n").Tool("sc", "        STATE              : 3  STOP_PENDING\n", call: 3).Tool("sc", stopped, call: 4)
+         .Tool("sc", "[SC] ControlService FAILED 1062\n", 1, call: 7).Tool("sc", stopped, call: 8);
         var vm = new ServicesRepairViewModel(new ServicesRepairService()) { RepairWindowsAudio = false, RepairWindowsSearch = false };
 
         await vm.RunRepairCommand.ExecuteAsync(null);
 
-        Assert.Equal(new[] { "sc config Spooler start= auto", "sc stop Spooler", "sc start Spooler",
-            "sc config SysMain start= auto", "sc stop SysMain", "sc start SysMain" }, t.Calls);
+        Assert.Equal(new[] { "sc config Spooler start= auto", "sc stop Spooler", "sc query Spooler", "sc query Spooler", "sc start Spooler",
+            "sc config SysMain start= auto", "sc stop SysMain", "sc query SysMain", "sc start SysMain" }, t.Calls);
         Assert.Contains("[SC] ControlService FAILED 1062", vm.OutputText);
         Assert.EndsWith("[RESULT] Services repair succeeded: 2 of 2 services running again" + Environment.NewLine, vm.OutputText);
         Expect.Logged("Services Repair", "2 of 2 services running again", ActivityOutcome.Success);
@@ -169,9 +181,13 @@ public class RepairToolTests
     public void ToolCannotStart() => UiThread.Run(async () =>
     {
         using var none = StubTools.NoTools();
-        var r = await new SfcService().RunScannowAsync(CancellationToken.None);
+        var sfc = new SfcService();
+        var lines = new List<string>();
+        sfc.OnOutput += (_, e) => lines.Add(e.Line);
+        var r = await sfc.RunScannowAsync(CancellationToken.None);
         Assert.Equal((false, -1), (r.Success, r.ExitCode));
         Assert.StartsWith("Failed to start sfc", r.Message);
+        Assert.Equal(new[] { r.Message }, lines);
 
         var mem = new MemoryDiagViewModel(new MemoryDiagService());
         await Expect.Until(() => Settled(mem));
@@ -204,10 +220,10 @@ public class RepairToolTests
         Assert.True(net.RestartRequired);
         Expect.Logged("Slow Internet", "Network reset incomplete (1 stage(s) failed)", ActivityOutcome.Failed);
 
-        t.Tool("sc", "[SC] StartService FAILED 1058.\r\n", 2, call: 3);
+        t.Tool("sc", "[SC] StartService FAILED 1058.\r\n", 2, call: 4);
         var svc = new ServicesRepairViewModel(new ServicesRepairService()) { RepairWindowsAudio = false };
         await svc.RunRepairCommand.ExecuteAsync(null);
-        Assert.Equal(9, t.Calls.Count(c => c.StartsWith("sc ")));
+        Assert.Equal(12, t.Calls.Count(c => c.StartsWith("sc ")));
         Assert.Contains("[RESULT] Services repair failed (exit 2): 2 of 3 services running again", svc.OutputText);
         Expect.Logged("Services Repair", "Services repair failed: 2 of 3 services running again", ActivityOutcome.Failed);
 

@@ -133,6 +133,8 @@ public class StartupAndCleanupTests
             await Expect.Until(() => tools.Calls.Length > 0);
             vm.CancelOperationCommand.Execute(null);
             await run;
+            // The output shows its lines by itself, with no Flush.
+            await Expect.Until(() => vm.OutputText == "[INFO] Temp cleanup cancellation requested..." + Environment.NewLine);
         });
         Assert.StartsWith("powershell -NoProfile -NonInteractive -Command Clear-RecycleBin", Assert.Single(tools.Calls));
         Assert.Equal(new[] { CheckState.Ok, CheckState.Unknown }, vm.Steps.Steps.Select(s => s.State));
