@@ -23,7 +23,7 @@ public class CacheRebuildService : ICacheRebuildService
         int skipped = 0;
         long bytesFreed = 0;
         // Set only after taskkill returns, so the finally block restarts the shell only when this
-        // run may have stopped it.
+        // run may have stopped it. taskkill is not canceled midway, so it always returns.
         bool explorerStopped = false;
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         try
@@ -33,7 +33,7 @@ public class CacheRebuildService : ICacheRebuildService
             {
                 // A non-zero exit code is not an error here: it means no explorer.exe was running,
                 // so the step still reports Ok.
-                int rc = await RunAsync("taskkill", "/f /im explorer.exe", cancellationToken);
+                int rc = await RunAsync("taskkill", "/f /im explorer.exe", CancellationToken.None);
                 explorerStopped = true;
                 Step(StepClose, CheckState.Ok, "Closed", "The desktop and taskbar come back at the end of this operation.");
                 if (rc != 0) Emit("[INFO] Explorer was not running.");

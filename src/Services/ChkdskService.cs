@@ -90,6 +90,8 @@ public class ChkdskService : IChkdskService
         try
         {
             await Task.Run(() => process.WaitForExit(), cancellationToken);
+            // The kill on cancel lets WaitForExit return normally, so the cancel is read here.
+            cancellationToken.ThrowIfCancellationRequested();
         }
         catch (OperationCanceledException)
         {
@@ -175,6 +177,8 @@ public class ChkdskService : IChkdskService
         try
         {
             await Task.Run(() => process.WaitForExit(), cancellationToken);
+            // The kill on cancel lets WaitForExit return normally, so the cancel is read here.
+            cancellationToken.ThrowIfCancellationRequested();
         }
         catch (OperationCanceledException)
         {

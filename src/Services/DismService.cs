@@ -73,7 +73,7 @@ public class DismService : IDismService
             }
             else
             {
-                fullOutput.AppendLine(e.Data);
+                lock (fullOutput) fullOutput.AppendLine(e.Data);
                 OnOutput?.Invoke(this, new CommandOutputEventArgs(e.Data, false));
                 progress?.Report(e.Data);
             }
@@ -89,7 +89,7 @@ public class DismService : IDismService
             {
                 // Stderr lines are kept in the same buffer with an "[ERR] " prefix, so the
                 // returned text keeps the order in which lines arrived.
-                fullOutput.AppendLine($"[ERR] {e.Data}");
+                lock (fullOutput) fullOutput.AppendLine($"[ERR] {e.Data}");
                 OnOutput?.Invoke(this, new CommandOutputEventArgs(e.Data, true));
                 progress?.Report($"[ERR] {e.Data}");
             }

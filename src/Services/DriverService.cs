@@ -242,7 +242,7 @@ public class DriverService : IDriverService
             }
             else
             {
-                fullOutput.AppendLine(e.Data);
+                lock (fullOutput) fullOutput.AppendLine(e.Data);
                 OnOutput?.Invoke(this, new CommandOutputEventArgs(e.Data, false));
             }
         };
@@ -255,7 +255,7 @@ public class DriverService : IDriverService
             }
             else
             {
-                fullOutput.AppendLine(e.Data);
+                lock (fullOutput) fullOutput.AppendLine(e.Data);
                 OnOutput?.Invoke(this, new CommandOutputEventArgs(e.Data, true));
             }
         };

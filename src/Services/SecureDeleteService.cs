@@ -323,16 +323,16 @@ namespace WinRepairSuite.Services
                 string current = pending.Dequeue();
                 walk.Dirs.Add(current);
 
-                // The folder's own hidden streams are counted here too, matching the later
-                // WipeStreams call on every entry in Dirs.
-                foreach (var stream in AlternateDataStreams.Enumerate(current))
-                {
-                    walk.StreamCount++;
-                    walk.StreamBytes += stream.Size;
-                }
-
                 try
                 {
+                    // The folder's own hidden streams are counted here too, matching the later
+                    // WipeStreams call on every entry in Dirs.
+                    foreach (var stream in AlternateDataStreams.Enumerate(current))
+                    {
+                        walk.StreamCount++;
+                        walk.StreamBytes += stream.Size;
+                    }
+
                     foreach (var file in Directory.EnumerateFiles(current))
                     {
                         ct.ThrowIfCancellationRequested();
@@ -452,11 +452,19 @@ namespace WinRepairSuite.Services
                     // about to be renamed and deleted. Restoring it would be aimed at a name that
                     // no longer exists.
                     restoreReadOnly = false;
-                    await Task.Run(() => WipeStreams(filePath, passes, stats, ct)
+                    bool emptyStreamsOk = await Task.Run(() => WipeStreams(filePath, passes, stats, ct)
                     ,ct);
                     // An empty file has no contents to overwrite, but its name and hidden streams
                     // can still hold data.
                     File.Delete(ScrubMetadata(filePath, ct));
+                    if (!emptyStreamsOk)
+                    {
+                        stats.UnverifiedFiles++;
+                        stats.FailedFiles++;
+                        Emit("  [WARN] Removed, but a hidden stream could NOT be verified. Treat its contents " +
+                             "as possibly recoverable.", isError: true);
+                        return;
+                    }
                     Emit("  [OK] Empty file removed.", false);
                     stats.DeletedFiles++;
                     return;

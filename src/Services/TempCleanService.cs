@@ -48,8 +48,8 @@ public class TempCleanService : ITempCleanService
         CancellationToken cancellationToken)
     {
         var outcome = new OperationOutcome();
-        // The totals only grow after a folder step finishes, so they never include a step that
-        // failed outright or was canceled.
+        // The totals grow after a folder step finishes or is canceled, so they never include a
+        // step that failed outright.
         int totalFiles = 0, totalDirs = 0, totalSkipped = 0;
 
         // Each step below closes its own checklist row: it clears IsPending and fills
@@ -134,7 +134,7 @@ public class TempCleanService : ITempCleanService
             // stays removed.
             outcome.State = CheckState.Unknown;
             outcome.Headline = "Cleanup was canceled";
-            // Counts only the folder steps that finished before the cancel.
+            // Counts the files removed before the cancel, the canceled folder's included.
             outcome.Detail = totalFiles > 0
                 ? $"{totalFiles:N0} file(s) had already been removed. Nothing is in a broken state."
                 : "Nothing was changed.";
@@ -168,6 +168,7 @@ public class TempCleanService : ITempCleanService
             }
             catch (OperationCanceledException)
             {
+                totalFiles += files;
                 throw;
             }
             catch (Exception ex)
@@ -227,17 +228,23 @@ public class TempCleanService : ITempCleanService
             }
 
             int filesDeleted = 0, filesFailed = 0;
-            foreach (var file in files)
+            try
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                // A file that cannot be deleted is counted and logged, and the loop moves on.
-                try { File.Delete(file); filesDeleted++; }
-                catch { filesFailed++; OnOutput?.Invoke(this, new CommandOutputEventArgs($"[SKIP] {file}", false)); }
+                foreach (var file in files)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    // A file that cannot be deleted is counted and logged, and the loop moves on.
+                    try { File.Delete(file); filesDeleted++; }
+                    catch { filesFailed++; OnOutput?.Invoke(this, new CommandOutputEventArgs($"[SKIP] {file}", false)); }
+                }
             }
-            // Counts are reported only after the whole loop, so a cancel mid-loop reports nothing
-            // for this folder.
-            reportFiles((filesDeleted, 0, 0));
-            reportFailures((0, 0, filesFailed));
+            finally
+            {
+                // Counts are reported after the loop, a cancel mid-loop included, so files
+                // already deleted are not lost from the totals.
+                reportFiles((filesDeleted, 0, 0));
+                reportFailures((0, 0, filesFailed));
+            }
 
             int dirsDeleted = 0, dirsFailed = 0;
             foreach (var sub in subDirs)
@@ -285,9 +292,9 @@ public class TempCleanService : ITempCleanService
         catch (Exception ex)
         {
             // PowerShell could not even be launched - report it on the output stream
-            // and return instead of throwing.
+            // and rethrow, so the step shows it as a Problem.
             OnOutput?.Invoke(this, new CommandOutputEventArgs($"[WARN] Could not launch PowerShell to clear Recycle Bin: {ex.Message}", true));
-            return;
+            throw;
         }
 
         // Stop a hung cmdlet from blocking cleanup indefinitely, and honor the caller's
@@ -307,13 +314,14 @@ public class TempCleanService : ITempCleanService
 
         try
         {
-            // A user cancel is not caught here, so it reaches the Recycle Bin step's rethrow. Only
-            // the 60-second timeout is absorbed.
+            // A user cancel is not caught here, so it reaches the Recycle Bin step's rethrow. The
+            // 60-second timeout becomes a TimeoutException, which the step shows as a Problem.
             await process.WaitForExitAsync(combinedCancellation.Token);
         }
         catch (OperationCanceledException) when (timeoutCancellation.IsCancellationRequested)
         {
             OnOutput?.Invoke(this, new CommandOutputEventArgs("[WARN] Clear-RecycleBin timed out after 60s and was terminated.", true));
+            throw new TimeoutException("Clear-RecycleBin timed out after 60s and was terminated.");
         }
     }
 }

@@ -665,7 +665,7 @@ public partial class DashboardViewModel : ObservableObject
         {
             // UseShellExecute must be true so URIs and folders open through their shell
             // associations instead of being started as executables.
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
         }
         catch
         {

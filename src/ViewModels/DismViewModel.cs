@@ -58,9 +58,15 @@ public partial class DismViewModel : ObservableObject
             // A canceled run is logged as canceled, not as a failure.
             ActivityLog.Canceled(PaneTitle, "Component store scan canceled");
         }
+        catch (Exception ex)
+        {
+            console.Push("[ERR] " + ex.Message);
+            OutputText = console.Finish(false, -1);
+            ActivityLog.Record(PaneTitle, "Component store scan failed: " + ex.Message, ActivityOutcome.Failed);
+        }
 
-        // Runs after both a completed and a canceled scan, so the commands re-query their state in
-        // either case.
+        // Runs after a completed, a canceled and a failed scan, so the commands re-query their
+        // state in every case.
         IsBusy = false;
         RunCheckHealthCommand.NotifyCanExecuteChanged();
         CancelOperationCommand.NotifyCanExecuteChanged();
@@ -93,6 +99,12 @@ public partial class DismViewModel : ObservableObject
         {
             OutputText = console.Canceled();
             ActivityLog.Canceled(PaneTitle, "Image restore canceled");
+        }
+        catch (Exception ex)
+        {
+            console.Push("[ERR] " + ex.Message);
+            OutputText = console.Finish(false, -1);
+            ActivityLog.Record(PaneTitle, "Image restore failed: " + ex.Message, ActivityOutcome.Failed);
         }
 
         IsBusy = false;

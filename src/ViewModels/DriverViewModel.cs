@@ -18,6 +18,8 @@ public partial class DriverViewModel : ObservableObject
     private ObservableCollection<DriverInfoModel> drivers = [];
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(LoadDriversCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ExportDriversCommand))]
     private bool isBusy;
 
     [ObservableProperty]

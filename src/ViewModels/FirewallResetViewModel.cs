@@ -36,6 +36,11 @@ public partial class FirewallResetViewModel : ObservableObject
             // is not inspected.
             ActivityLog.Record(PaneTitle, "Firewall restored to default rules", ActivityOutcome.Success);
         }
+        catch (Exception ex)
+        {
+            Output = "Firewall reset failed: " + ex.Message;
+            ActivityLog.Record(PaneTitle, "Firewall reset failed: " + ex.Message, ActivityOutcome.Failed);
+        }
         finally
         {
             // This runs in finally, so the command enables again even when the reset throws.

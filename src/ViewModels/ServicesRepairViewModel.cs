@@ -30,6 +30,7 @@ public partial class ServicesRepairViewModel : ObservableObject
     private bool repairSysMain = true;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RunRepairCommand))]
     [NotifyCanExecuteChangedFor(nameof(CancelOperationCommand))]
     private bool isBusy;
 

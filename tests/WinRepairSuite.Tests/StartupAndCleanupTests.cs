@@ -193,5 +193,17 @@ public class StartupAndCleanupTests
         Assert.Equal(new[] { "Closed", "Not run", "Not run", "Running" }, vm.Steps.Steps.Select(s => s.Finding));
         Assert.Equal(CheckState.Unknown, vm.ResultState);
         Expect.Logged("Cache Rebuild", "Cache rebuild was canceled", ActivityOutcome.Canceled);
+
+        // Canceled while taskkill runs: Explorer is closed all the same, so it is restarted.
+        tools.Sleep("taskkill", 1);
+        UiThread.Run(async () =>
+        {
+            var run = vm.RebuildCacheCommand.ExecuteAsync(null);
+            await Expect.Until(() => tools.Calls.Length == 3);
+            vm.CancelOperationCommand.Execute(null);
+            await run;
+            await Expect.Until(() => tools.Calls.Length == 4);
+        });
+        Assert.Equal("explorer.exe", tools.Calls[3].Trim());
     }
 }
