@@ -452,8 +452,7 @@ namespace WinRepairSuite.Services
                     // about to be renamed and deleted. Restoring it would be aimed at a name that
                     // no longer exists.
                     restoreReadOnly = false;
-                    bool emptyStreamsOk = await Task.Run(() => WipeStreams(filePath, passes, stats, ct)
-                    ,ct);
+                    bool emptyStreamsOk = await Task.Run(() => WipeStreams(filePath, passes, stats, ct), ct);
                     // An empty file has no contents to overwrite, but its name and hidden streams
                     // can still hold data.
                     File.Delete(ScrubMetadata(filePath, ct));
@@ -821,9 +820,9 @@ namespace WinRepairSuite.Services
                 }
             }
 
-            long checked_ = 0;
-            foreach (var sample in samples) checked_ += sample.Length;
-            Emit($"  [VERIFY] Read-back matched at {samples.Count} point(s) ({FormatSize(checked_)} checked).", false);
+            long checkedBytes = 0;
+            foreach (var sample in samples) checkedBytes += sample.Length;
+            Emit($"  [VERIFY] Read-back matched at {samples.Count} point(s) ({FormatSize(checkedBytes)} checked).", false);
             return true;
         }
 

@@ -162,9 +162,9 @@ public class TempCleanService : ITempCleanService
                 // The callbacks run on the worker thread, and each adds only its own tuple field.
                 // These locals are read only after the await completes.
                 await DeleteDirectoryContentsAsync(path, cancellationToken,
-                    c => files += c.Item1,
-                    c => dirs += c.Item2,
-                    c => failures += c.Item3);
+                    c => files += c.Files,
+                    c => dirs += c.Dirs,
+                    c => failures += c.Failures);
             }
             catch (OperationCanceledException)
             {
@@ -203,9 +203,9 @@ public class TempCleanService : ITempCleanService
     private Task DeleteDirectoryContentsAsync(
         string dirPath,
         CancellationToken cancellationToken,
-        Action<(int, int, int)> reportFiles,
-        Action<(int, int, int)> reportDirs,
-        Action<(int, int, int)> reportFailures)
+        Action<(int Files, int Dirs, int Failures)> reportFiles,
+        Action<(int Files, int Dirs, int Failures)> reportDirs,
+        Action<(int Files, int Dirs, int Failures)> reportFailures)
     {
         // The token given to Task.Run only stops a start. Once running, the per-item checks below
         // handle cancellation.

@@ -86,8 +86,8 @@ public partial class NavigationViewModel : ObservableObject
 
     public NavigationViewModel()
     {
-        var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        VersionText = v is null ? string.Empty : $"v{v.Major}.{v.Minor}.{v.Build}";
+        var version = Assembly.GetExecutingAssembly().GetName().Version;
+        VersionText = version is null ? string.Empty : $"v{version.Major}.{version.Minor}.{version.Build}";
 
         // Grouped to mirror how an IT pro works it: quick views up top, then the two primary
         // jobs — fixing Windows itself and maintaining the machine — with device/diagnostic
