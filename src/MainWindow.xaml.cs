@@ -70,9 +70,7 @@ namespace WinRepairSuite
 
         private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // The property name is matched as a string literal, so renaming CurrentView in the
-            // view model would silently stop the animation.
-            if (e.PropertyName == "CurrentView")
+            if (e.PropertyName == nameof(NavigationViewModel.CurrentView))
                 AnimatePageIn();
         }
 

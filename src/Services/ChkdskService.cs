@@ -36,8 +36,7 @@ public class ChkdskService : IChkdskService
 
             // No chkdsk process is started for the system drive. The boot entry always carries /r,
             // so this quick-check path schedules the same bad-sector check as the deep scan.
-            var scheduled = await ScheduleChkdskOnRebootAsync(driveNoColon);
-            return scheduled;
+            return await ScheduleChkdskOnRebootAsync(driveNoColon);
         }
 
         // Use /F /X /V to fix errors on the volume
@@ -126,8 +125,7 @@ public class ChkdskService : IChkdskService
             OnOutput?.Invoke(this, new CommandOutputEventArgs(
                 $"[INFO] System volume ({driveNoColon}:) is locked. Scheduling deep scan (/R) on next reboot.", false));
 
-            var scheduled = await ScheduleChkdskOnRebootAsync(driveNoColon);
-            return scheduled;
+            return await ScheduleChkdskOnRebootAsync(driveNoColon);
         }
 
         OnOutput?.Invoke(this, new CommandOutputEventArgs(
@@ -202,7 +200,7 @@ public class ChkdskService : IChkdskService
     {
         // This accepts the same drive forms as the run methods, so a direct call may also pass
         // "C:\".
-        string driveForChk = drive.TrimEnd('\\').TrimEnd(':');
+        string driveLetter = drive.TrimEnd('\\').TrimEnd(':');
 
         try
         {
@@ -232,7 +230,6 @@ public class ChkdskService : IChkdskService
             }
 
             // Compose new entry
-            string driveLetter = driveForChk;
             string newEntry = $"autocheck autochk /r \\??\\{driveLetter}:";
             bool alreadyScheduled = false;
             foreach (var item in existing)

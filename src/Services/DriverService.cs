@@ -125,12 +125,7 @@ public class DriverService : IDriverService
             // A "Published Name" line starts a new record and drops any unfinished one.
             if (trimmed.StartsWith("Published Name", StringComparison.OrdinalIgnoreCase))
             {
-                current = new DriverInfoModel();
-                var value = GetValueAfterColon(trimmed);
-                if (current != null)
-                {
-                    current.PublishedName = value;
-                }
+                current = new DriverInfoModel { PublishedName = GetValueAfterColon(trimmed) };
             }
             else if (current != null)
             {

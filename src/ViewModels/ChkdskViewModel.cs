@@ -195,11 +195,11 @@ namespace WinRepairSuite.ViewModels
             {
                 // The raw exit code is written either way, so the output shows what the verdict
                 // was based on.
-                OutputText += $"[RESULT] CHKDSK {SelectedDrive} returned code {result.ExitCode}{Environment.NewLine.ToString()}";
+                OutputText += $"[RESULT] CHKDSK {SelectedDrive} returned code {result.ExitCode}{Environment.NewLine}";
             }
             else
             {
-                OutputText += $"[RESULT] CHKDSK {SelectedDrive} succeeded (exit {result.ExitCode}){Environment.NewLine.ToString()}";
+                OutputText += $"[RESULT] CHKDSK {SelectedDrive} succeeded (exit {result.ExitCode}){Environment.NewLine}";
             }
         }
 
@@ -225,11 +225,11 @@ namespace WinRepairSuite.ViewModels
                                $"Deep scan of {SelectedDrive} failed (exit {result.ExitCode})", result);
             if (!result.Success)
             {
-                OutputText += $"[RESULT] Deep scan {SelectedDrive} returned code {result.ExitCode}{Environment.NewLine.ToString()}";
+                OutputText += $"[RESULT] Deep scan {SelectedDrive} returned code {result.ExitCode}{Environment.NewLine}";
             }
             else
             {
-                OutputText += $"[RESULT] Deep scan {SelectedDrive} succeeded (exit {result.ExitCode}){Environment.NewLine.ToString()}";
+                OutputText += $"[RESULT] Deep scan {SelectedDrive} succeeded (exit {result.ExitCode}){Environment.NewLine}";
             }
         }
 
@@ -249,11 +249,11 @@ namespace WinRepairSuite.ViewModels
                                "Could not schedule a check of " + SelectedDrive, result);
             if (!result.Success)
             {
-                OutputText += "[RESULT] Failed to schedule CHKDSK on reboot for " + SelectedDrive + Environment.NewLine.ToString();
+                OutputText += "[RESULT] Failed to schedule CHKDSK on reboot for " + SelectedDrive + Environment.NewLine;
             }
             else
             {
-                OutputText += "[RESULT] CHKDSK scheduled on reboot for " + SelectedDrive + Environment.NewLine.ToString();
+                OutputText += "[RESULT] CHKDSK scheduled on reboot for " + SelectedDrive + Environment.NewLine;
             }
         }
 

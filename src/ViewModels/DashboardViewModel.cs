@@ -594,14 +594,12 @@ public partial class DashboardViewModel : ObservableObject
     private static string GreetingFor(DateTime now)
     {
         // No account system is wired up yet, so the greeting never carries a name.
-        var part = now.Hour switch
+        return now.Hour switch
         {
             >= 5 and < 12 => "Good morning",
             >= 12 and < 18 => "Good afternoon",
             _ => "Good evening",
         };
-
-        return part;
     }
 
     // Humanises uptime for the system-information list; "not reported" when Windows did not say.
