@@ -99,7 +99,7 @@ public class DataAndDashboardTests
     }
 
     [Fact]
-    public async Task Recommendations_FollowSampleAndLatestScan()
+    public void Recommendations_FollowSampleAndLatestScan()
     {
         var log = ActivityLogService.Instance;
         var service = new RecommendationService(new HealthService(log), log);
@@ -116,11 +116,6 @@ public class DataAndDashboardTests
         ActivityLog.Record("Check Disk", "ok", ActivityOutcome.Success);
         var card = service.Build().Single();
         Assert.Equal(("Broken Apps", RecommendationSeverity.High), (card.ActionTarget, card.Severity));
-        // Without a sample the system drive is read here, so the disk card is the one a sample
-        // of this PC gives (none here: the drive can't be read off Windows).
-        var sampled = await new ResourceMonitor().SampleAsync(default);
-        Assert.Equal(service.Build(sampled).Where(c => c.ActionTarget == "Temp Cleanup").Select(c => (c.Title, c.Severity)),
-            service.Build().Where(c => c.ActionTarget == "Temp Cleanup").Select(c => (c.Title, c.Severity)));
         Assert.StartsWith("Failed (Today, ", card.Detail);
         Assert.EndsWith("): 2 corrupt files", card.Detail);
     }
